@@ -1,0 +1,2 @@
+// Stand-in for the WebGL build tools' exception logger.
+Module["logExceptions"] = true;
