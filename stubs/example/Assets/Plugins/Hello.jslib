@@ -1,0 +1,5 @@
+mergeInto(LibraryManager.library, {
+  Hello: function () {
+    console.log("Hello from the example's .jslib plugin");
+  }
+});

@@ -1,0 +1,1 @@
+Module["exampleSetup"] = "set by the example's .jspre plugin";
