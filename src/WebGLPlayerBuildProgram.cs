@@ -455,7 +455,7 @@ namespace WebGLPlayerBuildProgram
             var codeUrl = WebGlConfig.useWasm ? m_BuildOutputFiles["wasm"].FileName : "";
             var memUrl = !WebGlConfig.useWasm || WebGlConfig.threadsSupport ? m_BuildOutputFiles["mem"].FileName : "";
             var symbolsUrl = !PlayerBuildConfig.Development && WebGlConfig.debugSymbolMode == WebGLDebugSymbolMode.External ? m_BuildOutputFiles["symbols.json"].FileName : "";
-            var backgroundUrl = !string.IsNullOrEmpty(WebGlConfig.backgroundImage) ? GetOutputFilePath(WebGlConfig.backgroundImage).FileName : "";
+            var backgroundUrl = !string.IsNullOrEmpty(WebGlConfig.backgroundImage) ? SetupPostProcessBuildFile(WebGlConfig.backgroundImage).FileName : "";
 
             var args = "";
             args += PreprocessorArgument("COMPANY_NAME", PlayerBuildConfig.CompanyName);
