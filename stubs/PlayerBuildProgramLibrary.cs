@@ -159,8 +159,11 @@ namespace PlayerBuildProgramLibrary
                     yield return path;
 
             foreach (var plugin in m_Context.InputData.Get<PluginsData>().Plugins)
-                foreach (var path in SetupCopyPlugin(Packages.Resolve(plugin.AssetPath), PlayerPluginsDir?.Combine(Packages.Resolve(plugin.AssetPath).FileName), plugin))
+            {
+                var pluginPath = Packages.Resolve(plugin.AssetPath);
+                foreach (var path in SetupCopyPlugin(pluginPath, PlayerPluginsDir?.Combine(pluginPath.FileName), plugin))
                     yield return path;
+            }
 
             NPath gameAssemblyOutput = $"{Il2CppOutput}/build/{GameAssemblyName}";
             var il2cpp = SetupIl2Cpp(gameAssemblyOutput);
