@@ -60,11 +60,7 @@ namespace NiceIO
 
         public string[] ReadAllLines() => File.ReadAllLines(m_Path);
 
-        public void WriteAllText(string text)
-        {
-            Directory.CreateDirectory(Parent.ToString());
-            File.WriteAllText(m_Path, text);
-        }
+        public void WriteAllText(string text) => File.WriteAllText(m_Path, text);
 
         public string InQuotes(SlashMode slashMode = SlashMode.Forward) => m_Path.InQuotes(slashMode);
     }
