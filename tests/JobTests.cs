@@ -68,7 +68,7 @@ namespace WebGLPlayerBuildProgram.Tests
             var threaded = Threaded.Text("Out/Game/Build/Game.framework.js.unityweb");
 
             Assert.StartsWith("function unityFramework(Module) {\n", framework);
-            Assert.Contains("\nvar jspre = 1\n", framework);
+            Assert.Contains("\nvar jspre = '$&'\n", framework);
             Assert.DoesNotContain("USER_JSPRE_PLACEHOLDER", framework);
             Assert.DoesNotContain("function unityFramework", threaded);
             Assert.Contains("\nif (typeof importScripts == \"function\") {\n// the threads' worker script\n", threaded);

@@ -32,7 +32,7 @@ namespace WebGLPlayerBuildProgram.Tests
             Write("Template/thumbnail.png", "thumbnail");
             Write("Template/index.html.meta", "meta");
             Write("Template/logo.svg", "<svg/>");
-            Write("Assets/Plugins/b.jspre", "var jspre = 1;");
+            Write("Assets/Plugins/b.jspre", "var jspre = '$&';");
             Write("Assets/Plugins/_Z3fooi.bc", "plugin code");
             Write("Assets/extra.cpp", "int extra;");
             Write("Assets/bg.png", "background");

@@ -28,7 +28,7 @@ namespace WebGLPlayerBuildProgram
             }
 
             var originalUnityFrameworkSource = sourcePath.ReadAllText();
-            var unityFrameworkSource = Regex.Replace(originalUnityFrameworkSource, @"Module\[""USER_JSPRE_PLACEHOLDER""\]\s?=\s?""USER_JSPRE_PLACEHOLDER"";", builder.ToString() + "\n");
+            var unityFrameworkSource = Regex.Replace(originalUnityFrameworkSource, @"Module\[""USER_JSPRE_PLACEHOLDER""\]\s?=\s?""USER_JSPRE_PLACEHOLDER"";", match => builder.ToString() + "\n");
 
             var outputString = !data.threadsSupport
                 ? $"function unityFramework(Module) {{\n{unityFrameworkSource}\n}}\n"
