@@ -272,7 +272,7 @@ namespace WebGLPlayerBuildProgram
                 actionName: "PreprocessJS",
                 targetFiles: new[] { destination },
                 inputs: new[] { source },
-                executableStringColorCode: $"{ChangeWorkingDirCommand} {WebGLBuildToolsDir.InQuotes()} && {m_EmscriptenSDK.NodeExe.InQuotes()}",
+                executableString: $"{ChangeWorkingDirCommand} {WebGLBuildToolsDir.InQuotes()} && {m_EmscriptenSDK.NodeExe.InQuotes()}",
                 commandLineArguments: new[] {
                     $"{WebGLBuildToolsDir}/Preprocess.js".InQuotes(),
                     PreprocessorArgument("locals.cwd", WebGLBuildToolsDir.ToString()),
@@ -389,7 +389,7 @@ namespace WebGLPlayerBuildProgram
                 actionName: "Demangle",
                 inputs: new[] { demangleFile, tmp },
                 targetFiles: new[] { finalDestination },
-                executableStringColorCode: $"{CopyCommand} {tmp.InQuotes(SlashMode.Native)} {finalDestination.InQuotes(SlashMode.Native)} && {ChangeWorkingDirCommand} {WebGLBuildToolsDir.InQuotes(SlashMode.Native)} && {m_EmscriptenSDK.NodeExe.InQuotes(SlashMode.Native)}",
+                executableString: $"{CopyCommand} {tmp.InQuotes(SlashMode.Native)} {finalDestination.InQuotes(SlashMode.Native)} && {ChangeWorkingDirCommand} {WebGLBuildToolsDir.InQuotes(SlashMode.Native)} && {m_EmscriptenSDK.NodeExe.InQuotes(SlashMode.Native)}",
                 commandLineArguments: new[] { demangleFile.InQuotes(), finalDestination.MakeAbsolute().InQuotes() }
                 );
 

@@ -23,10 +23,10 @@ namespace Bee.Core
     {
         public static Backend Current { get; } = new Backend();
 
-        public NPath[] AddAction(string actionName, NPath[] targetFiles, NPath[] inputs, string executableStringColorCode, string[] commandLineArguments, params object[] furtherArguments)
+        public NPath[] AddAction(string actionName, NPath[] targetFiles, NPath[] inputs, string executableString, string[] commandLineArguments, params object[] furtherArguments)
         {
             CreateTargetFolders(targetFiles);
-            var startInfo = new ProcessStartInfo("/bin/sh") { ArgumentList = { "-c", $"{executableStringColorCode} {string.Join(" ", commandLineArguments)}" } };
+            var startInfo = new ProcessStartInfo("/bin/sh") { ArgumentList = { "-c", $"{executableString} {string.Join(" ", commandLineArguments)}" } };
             using var process = Process.Start(startInfo);
             process.WaitForExit();
             if (process.ExitCode != 0)
