@@ -50,7 +50,7 @@ namespace WebGLPlayerBuildProgram
 
             var arch = WebGlConfig.useWasm ? EmscriptenArchitecture.Wasm : EmscriptenArchitecture.AsmJs;
             var tmpSdkPath = HostPlatform.Pick($"{WebGLBuildToolsDir}/Emscripten-linux-x64", $"{WebGLBuildToolsDir}/Emscripten-mac-x64", $"{WebGLBuildToolsDir}/Emscripten-win-x64");
-            var sdkPath = Directory.Exists(tmpSdkPath) ? tmpSdkPath : HostPlatform.Pick($"{WebGLBuildToolsDir}/Emscripten", $"{WebGLBuildToolsDir}/Emscripten", $"{WebGLBuildToolsDir}/Emscripten");
+            var sdkPath = Directory.Exists(tmpSdkPath) ? tmpSdkPath : $"{WebGLBuildToolsDir}/Emscripten";
 
             m_EmscriptenSDK = new EmscriptenSdk(sdkPath, arch, false, null);
         }
@@ -227,10 +227,9 @@ namespace WebGLPlayerBuildProgram
 
             foreach (var path in playerDeployed.Paths)
             {
-                var ext = path.Extension;
                 if (path.FileName.EndsWith("js.symbols") || path.FileName.EndsWith("js.symbols.stripped"))
                     yield return SetupPostProcessBuildFile(SetupSymbolStripping(path));
-                else if (ext == "js")
+                else if (path.Extension == "js")
                     yield return SetupPostProcessBuildFile(SetupAssembleFramework(path));
                 else
                     yield return SetupPostProcessBuildFile(path);

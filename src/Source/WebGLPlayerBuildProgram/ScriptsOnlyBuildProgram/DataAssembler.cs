@@ -64,7 +64,7 @@ namespace WebGLPlayerBuildProgram
 
         public NPath Setup(NPath output, Dictionary<string, string> inputFiles)
         {
-            var action = Backend.Current.AddCSharpAction("Assemble WebGL Data", new[] { output }, inputFiles.Keys.ToNPaths().ToArray() /*input paths*/, Run, inputFiles);
+            Backend.Current.AddCSharpAction("Assemble WebGL Data", new[] { output }, inputFiles.Keys.ToNPaths().ToArray() /*input paths*/, Run, inputFiles);
             return output;
         }
     }

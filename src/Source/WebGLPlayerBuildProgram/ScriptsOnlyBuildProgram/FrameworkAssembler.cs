@@ -46,7 +46,7 @@ namespace WebGLPlayerBuildProgram
             inputs.Add(jsprePlugins);
             if (threadsSupport)
                 inputs.Add(source.Parent.Combine("pthread-main.js"));
-            Backend.Current.AddCSharpAction("FrameworkAssembler", new NPath[1] { destination }, inputs.ToArray(), Run, new Data()
+            Backend.Current.AddCSharpAction("FrameworkAssembler", new[] { destination }, inputs.ToArray(), Run, new Data()
             {
                 threadsSupport = threadsSupport,
                 source = source.ToString(),
