@@ -379,16 +379,16 @@ namespace WebGLPlayerBuildProgram
 
         private NPath SetupSymbolStripping(NPath symbolsPath)
         {
-            var tmp = MinificationMapExtractor.Setup(symbolsPath, $"{symbolsPath}.minificationMap");
+            var minificationMap = MinificationMapExtractor.Setup(symbolsPath, $"{symbolsPath}.minificationMap");
             NPath finalDestination = $"{symbolsPath.Parent}/{symbolsPath.FileNameWithoutExtension}.symbols.json";
 
             NPath demangleFile = $"{WebGLBuildToolsDir}/Demangle.js";
 
             Backend.Current.AddAction(
                 actionName: "Demangle",
-                inputs: new[] { demangleFile, tmp },
+                inputs: new[] { demangleFile, minificationMap },
                 targetFiles: new[] { finalDestination },
-                executableString: $"{CopyCommand} {tmp.InQuotes(SlashMode.Native)} {finalDestination.InQuotes(SlashMode.Native)} && {ChangeWorkingDirCommand} {WebGLBuildToolsDir.InQuotes(SlashMode.Native)} && {m_EmscriptenSDK.NodeExe.InQuotes(SlashMode.Native)}",
+                executableString: $"{CopyCommand} {minificationMap.InQuotes(SlashMode.Native)} {finalDestination.InQuotes(SlashMode.Native)} && {ChangeWorkingDirCommand} {WebGLBuildToolsDir.InQuotes(SlashMode.Native)} && {m_EmscriptenSDK.NodeExe.InQuotes(SlashMode.Native)}",
                 commandLineArguments: new[] { demangleFile.InQuotes(), finalDestination.MakeAbsolute().InQuotes() }
                 );
 
